@@ -25,7 +25,6 @@ namespace Till.Browser.Connector {
 
 		private readonly string path_;
 		private Socket link_;
-		private BinaryWriter writer_;
 		private bool disposed_;
 
 		public SharedMemoryConnector( string name, SharedMemoryConnectionDescriptor descriptor ) {
@@ -38,9 +37,8 @@ namespace Till.Browser.Connector {
 			var s = new Socket( AddressFamily.Unix, SocketType.Stream, ProtocolType.Unspecified );
 			try {
 				s.Connect( new UnixDomainSocketEndPoint( path_ ) );
-				writer_ = new BinaryWriter( new NetworkStream( s ) );
 			} catch( SocketException ) {
-				// Nobody listens: a stale socket file is replaced and the peer awaited.
+				// nobody listens: replace a stale socket file and wait for the peer
 				File.Delete( path_ );
 				s.Bind( new UnixDomainSocketEndPoint( path_ ) );
 				s.Listen();
@@ -58,11 +56,10 @@ namespace Till.Browser.Connector {
 					listener.Dispose();
 					if( Interlocked.CompareExchange( ref link_, s, listener ) != listener )
 						s.Dispose();
-					writer_ = new BinaryWriter( new NetworkStream( s ) );
 				}
-				ConnectionOpenedEvent?.Invoke();
-				var session = new ConnectionSession();
 				var reader = new BinaryReader( new NetworkStream( s ) );
+				var session = new ConnectionSession();
+				ConnectionOpenedEvent?.Invoke();
 				while( true ) {
 					switch( reader.ReadByte() ) {
 						case 0:
@@ -111,7 +108,7 @@ namespace Till.Browser.Connector {
 		private void send( Action<BinaryWriter> write ) {
 			try {
 				lock( this )
-					write( writer_ ?? throw new IOException( "no link" ) );
+					write( new BinaryWriter( new NetworkStream( link_ ?? throw new IOException( "no link" ) ) ) );
 			} catch( Exception e ) {
 				ErrorOccurredEvent?.Invoke( e.Message );
 			}
