@@ -57,7 +57,7 @@ namespace Till.Browser.Connector {
 					if( Interlocked.CompareExchange( ref link_, s, listener ) != listener )
 						s.Dispose();
 				}
-				var reader = new BinaryReader( new NetworkStream( s ) );
+				var reader = new BinaryReader( new BufferedStream( new NetworkStream( s ) ) );
 				var session = new ConnectionSession();
 				ConnectionOpenedEvent?.Invoke();
 				while( true ) {
@@ -108,7 +108,8 @@ namespace Till.Browser.Connector {
 		private void send( Action<BinaryWriter> write ) {
 			try {
 				lock( this )
-					write( new BinaryWriter( new NetworkStream( link_ ?? throw new IOException( "no link" ) ) ) );
+					using( var writer = new BinaryWriter( new BufferedStream( new NetworkStream( link_ ?? throw new IOException( "no link" ) ) ) ) )
+						write( writer );
 			} catch( Exception e ) {
 				ErrorOccurredEvent?.Invoke( e.Message );
 			}
