@@ -54,8 +54,10 @@ namespace Till.Browser.Connector {
 					var listener = s;
 					s = listener.Accept();
 					listener.Dispose();
-					if( Interlocked.CompareExchange( ref link_, s, listener ) != listener )
+					if( Interlocked.CompareExchange( ref link_, s, listener ) != listener ) {
 						s.Dispose();
+						return;
+					}
 				}
 				var reader = new BinaryReader( new BufferedStream( new NetworkStream( s ) ) );
 				var session = new ConnectionSession();
