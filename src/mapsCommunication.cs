@@ -15,7 +15,7 @@ namespace till.shared.memory {
 		private SharedMemoryConnector handle_;
 		
 		private bool disposed_;
-		private ConnectionState _connectionState;
+		private ConnectionState connectionState_;
 
 		public event Action<ConnectionState> ConnectionChanged;
 		public event Action<string> ReceivedAcknowledge;
@@ -35,11 +35,11 @@ namespace till.shared.memory {
 		}
 
 		public ConnectionState ConnectionState {
-			get { return _connectionState; }
+			get { return connectionState_; }
 
 			// Every assignment raises ConnectionChanged, even when the state is unchanged.
 			private set {
-				_connectionState = value;
+				connectionState_ = value;
 				onConnectionChanged( value );
 			}
 		}
