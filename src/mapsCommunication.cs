@@ -163,8 +163,8 @@ namespace till.shared.memory {
 			ImageReceived( img );
 		}
 
-		private void receivedAcknowledgeHandler( ConnectionSession session, String o ) {
-			onReceivedAcknowledge( o );
+		private void receivedAcknowledgeHandler( ConnectionSession session, String text ) {
+			onReceivedAcknowledge( text );
 		}
 		#endregion
 	}
