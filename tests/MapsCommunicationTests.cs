@@ -8,9 +8,9 @@ using static till.shared.memory.ConnectionState;
 public class MapsCommunicationTests {
 
 	static MapsCommunication open( out BlockingCollection<ConnectionState> states, bool autoReconnect = false ) {
-		var queue = states = new();
+		states = new();
 		var maps = new MapsCommunication { AutoReconnect = autoReconnect };
-		maps.ConnectionChanged += queue.Add;
+		maps.ConnectionChanged += states.Add;
 		maps.Open();
 		return maps;
 	}
